@@ -347,7 +347,7 @@ namespace Norneren.NextUpdate
         public Transport(Engine e)
         {
             engine = e; origin = new Uri(e.Policy.Origin);
-            if (origin.Scheme != "https" || origin.Host != "updates.example" || origin.Port != 443 || origin.UserInfo != "" || origin.Query != "" || origin.Fragment != "" || origin.AbsolutePath != "/arexcs/updates/nextclient/" + e.Policy.Distribution + "/" + e.Policy.Channel + "/")
+            if (origin.Scheme != "https" || origin.Host != "updates.example" || origin.Port != 443 || origin.UserInfo != "" || origin.Query != "" || origin.Fragment != "" || origin.AbsolutePath != "/cs/updates/nextclient/" + e.Policy.Distribution + "/" + e.Policy.Channel + "/")
                 throw new IOException("Untrusted update origin");
         }
 
