@@ -79,7 +79,7 @@ namespace Norneren.NextUpdate.Stubs
         string Served(string name)
         {
             string path = Path.Combine(Folder ?? "", name);
-            return name.Length > 0 && name.IndexOfAny(new[] { '/', '\\' }) < 0 && name != ".." && File.Exists(path) ? path : null;
+            return name.Length > 0 && name.IndexOfAny(new[] { '/', '\\' }) < 0 && File.Exists(path) ? path : null;
         }
 
         byte[] Install(byte[] body)
