@@ -138,7 +138,7 @@ namespace Norneren.NextUpdate
             Safe.JsonAtomic(pending, Wire(value));
         }
 
-        public static bool Retry(string root, Policy policy, System.Threading.CancellationToken cancel)
+        public static bool Retry(string root, Policy policy, CancellationToken cancel)
         {
             if (!Enabled(root, policy)) return false; string pending = Safe.Under(root, "norneren/install-pending.json"); if (!File.Exists(pending)) return false;
             string id = EnsureId(root); InstallEvent value = Read(pending, policy, id); byte[] body = Encoding.UTF8.GetBytes(Safe.Json.Serialize(Wire(value)));
@@ -146,7 +146,7 @@ namespace Norneren.NextUpdate
             request.Method = "POST"; request.Headers["Origin"] = "https://updates.example";
             request.ContentType = "application/json"; request.AllowAutoRedirect = false; request.Timeout = 2000; request.ReadWriteTimeout = 2000; request.ContentLength = body.Length; request.UserAgent = "NORNEREN-NextClient-Installer/1";
             using (cancel.Register(request.Abort))
-            using (var timer = new System.Threading.Timer(_ => request.Abort(), null, 2500, Timeout.Infinite))
+            using (var timer = new Timer(_ => request.Abort(), null, 2500, Timeout.Infinite))
             {
                 using (var output = request.GetRequestStream()) { output.Write(body, 0, body.Length); }
                 using (var response = (HttpWebResponse)request.GetResponse())
@@ -193,7 +193,7 @@ namespace Norneren.NextUpdate
 
     static class Bootstrap
     {
-        static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar);
+        static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
 
         static bool Running()
         {
@@ -202,7 +202,7 @@ namespace Norneren.NextUpdate
                     using (process)
                         try
                         {
-                            if (String.Equals(process.MainModule.FileName, System.IO.Path.Combine(Root, name + ".exe"), StringComparison.OrdinalIgnoreCase)) return true;
+                            if (String.Equals(process.MainModule.FileName, Path.Combine(Root, name + ".exe"), StringComparison.OrdinalIgnoreCase)) return true;
                         }
                         catch { return true; }
             return false;
@@ -219,8 +219,8 @@ namespace Norneren.NextUpdate
             started.WaitForExit();
             // Launchers may hand off a few hundred milliseconds after the process we started exits.
             // Give the handoff a short grace period before reporting closure.
-            System.Threading.Thread.Sleep(750);
-            while (Running()) System.Threading.Thread.Sleep(300);
+            Thread.Sleep(750);
+            while (Running()) Thread.Sleep(300);
         }
 
         [STAThread]
@@ -229,13 +229,13 @@ namespace Norneren.NextUpdate
             string mode, downloadToken;
             if (!InstallArguments.Parse(args, out mode, out downloadToken)) return 2;
             string identity = "Local\\NORNEREN-NextUpdate-" + Safe.Hash(Encoding.UTF8.GetBytes(Root.ToLowerInvariant())).Substring(0, 24);
-            using (var single = new System.Threading.Mutex(false, identity))
+            using (var single = new Mutex(false, identity))
             {
                 bool owns = false;
                 try
                 {
                     try { owns = single.WaitOne(0); }
-                    catch (System.Threading.AbandonedMutexException) { owns = true; }
+                    catch (AbandonedMutexException) { owns = true; }
                     if (!owns) { Record("busy"); return 3; }
                     Policy policy = BuildPolicy.Create();
                     var engine = new Engine(Root, policy, () => Running(), null);
@@ -256,10 +256,10 @@ namespace Norneren.NextUpdate
                         WorkingDirectory = Root,
                         UseShellExecute = false
                     }))
-                    using (var cancel = new System.Threading.CancellationTokenSource())
+                    using (var cancel = new CancellationTokenSource())
                     {
                         Record("game-started");
-                        var worker = new System.Threading.Thread(() => {
+                        var worker = new Thread(() => {
                         try { InstallReceipt.Retry(Root, policy, cancel.Token); } catch (Exception error) { Record("install-receipt-pending", error); }
                         try { bool changed = transport.Stage(cancel.Token); Record(changed ? "staged" : "current"); }
                         catch (Exception error) {
